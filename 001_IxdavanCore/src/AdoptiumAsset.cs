@@ -7,3 +7,7 @@ namespace Ixdavan.Core;
 /// JSON uses snake case.
 /// </summary>
 internal sealed record AdoptiumAsset(AdoptiumBinary Binary, [property: JsonPropertyName("release_name")] string ReleaseName);
+
+internal sealed record AdoptiumBinary(AdoptiumPackage Package);
+
+internal sealed record AdoptiumPackage(string Name, string Link, string Checksum, long Size);

@@ -33,7 +33,13 @@ public static partial class Content
         return !(relativePath is "IxdavanNeoLauncher.jar" or "authlib-injector.jar" || relativePath.StartsWith("mods/", StringComparison.OrdinalIgnoreCase)) || engine == Engine.Java;
     }
 
-    internal static void MakeExecutable(string path) { }
+    internal static void MakeExecutable(string path)
+    {
+        if (OperatingSystem.IsWindows()) return;
+        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+    }
+
+    internal static bool ValidSha(string s) => s.Length == 64 && s.All(char.IsAsciiHexDigit);
 
     static string EncodeSegment(string s)
     {

@@ -12,7 +12,7 @@ public static class CrashReports
     public static string Dir(string gameDir) => Path.Combine(gameDir, "crash-reports");
 
     static readonly TimeSpan MaxAge = TimeSpan.FromDays(14);
-    static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
+    internal static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
     static readonly char[] NameEnd = { '/', '\\', '"', '\'', '\n', '\r', ')', ']', ',', ';' };
 
     /// <summary>
@@ -58,7 +58,7 @@ public static class CrashReports
         catch (Exception ex) when (ex is InvalidOperationException or FormatException) { return 0; }
     }
 
-    static JsonObject Done(JsonObject root)
+    internal static JsonObject Done(JsonObject root)
     {
         var done = root["done"] as JsonObject;
         if (done is not null) return done;
@@ -471,10 +471,10 @@ public static class CrashReports
             // Only a JSON number is taken as the id; a number that does not fit a long becomes 0
             // through Num.
             var id = node?["id"] is JsonValue v && v.GetValueKind() == JsonValueKind.Number ? (long?)Num(v) : null;
-            return new(CrashResult.Success, id, Flag("duplicate"));
+            return new(CrashResult.Sent, id, Flag("duplicate"));
         }
         if (status is 400 or 413 or 422) return new(CrashResult.Rejected);
         // Anything else, including 5xx and other 4xx, counts as a failure that can be retried.
-        return new(CrashResult.Failed, null, false, $"HTTP {status}");
+        return new(CrashResult.Retry, null, false, $"HTTP {status}");
     }
 }

@@ -18,6 +18,8 @@ public static class MojangFiles
             Path.Combine(gameDir, "assets"));
     }
 
+    internal static bool ValidSha1(string? s) => s is { Length: 40 } && s.All(char.IsAsciiHexDigit);
+
     private static void CheckId(string value, string label)
     {
         // A version or asset id must be a single path segment, so values like "a/b" or ".." cannot

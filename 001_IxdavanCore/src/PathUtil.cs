@@ -37,3 +37,21 @@ public static partial class PathUtil
         return true;
     }
 }
+
+public static partial class PathUtil
+{
+    static readonly char[] BadChars = ['<', '>', ':', '"', '|', '?', '*'];
+
+    /// <summary>
+    /// The parts of a relative path, split on both separators, with empty and "." parts dropped.
+    /// </summary>
+    public static string[] Segments(string path)
+    {
+        if (path.StartsWith('/') || path.StartsWith('\\') || Path.IsPathRooted(path))
+            throw new LauncherException("Недопустимый путь: " + path);
+        var parts = path.Split('/', '\\').Where(p => p.Length > 0 && p != ".").ToArray();
+        if (parts.Length == 0 || parts.Any(p => p == ".." || p.IndexOfAny(BadChars) >= 0 || p.Any(char.IsControl)))
+            throw new LauncherException("Недопустимый путь: " + path);
+        return parts;
+    }
+}

@@ -9,7 +9,7 @@ namespace BrameTro;
 public partial class MainWindow : Window
 {
     /// <summary>Проверка обновлений, тихая или заметная.</summary>
-    async Task CheckAsync(bool verify, bool quiet, bool fresh = false)
+    async Task RefreshPlan(bool verify, bool fresh, bool quiet)
     {
         await Busy(HomeError, async () =>
         {
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Установка (первый раз в папку), обновление или сразу запуск.</summary>
-    async Task ApplyAsync(bool verify, bool launchAfter, string? installDir = null)
+    async Task DoSync(string? installDir, bool verify = false, bool launchAfter = false)
     {
         await Busy(HomeError, async () =>
         {
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Выбор папки для игры: запоминает её и пересчитывает план.</summary>
-    async Task ChooseGameDirAsync(TextBlock err)
+    async Task PickExisting(TextBlock err)
     {
         var dir = await PickFolder();
         if (dir == null) return;
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Состояние сервера и плитки сборки на главной.</summary>
-    async Task RefreshStatus(bool fresh)
+    async Task RefreshStatus(bool fresh = false)
     {
         var st = await _svc.StatusAsync(fresh);
         var loader = _svc.Current.Engine == Engine.Horizon ? "Horizon" : st.Loader;

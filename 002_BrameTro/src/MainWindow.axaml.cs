@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             {
                 var shown = $"Игра завершилась с кодом {code} — подробности в журнале";
                 ShowError(HomeError, shown);
-                _ = ReportCrash(code, shown);
+                _ = ReportCrashAsync(code, shown);
             }
             // A minimized window is restored when the game exits so the user sees the result.
             if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
 {
     private void ShowPage(Button b, Control d)
     {
-        foreach (var p in new[] { PageHome, PageAccount, PageNews, PageSettings, PageLogs })
+        foreach (var p in new Control[] { PageHome, PageAccount, PageNews, PageSettings, PageLogs })
             p.IsVisible = p == d;
         foreach (var n in new[] { NavHome, NavAccount, NavNews, NavSettings, NavLogs })
             n.Classes.Set("active", n == b);
@@ -65,6 +65,10 @@ public partial class MainWindow : Window
         CheckUpdates.IsEnabled = VerifyFiles.IsEnabled = installed && !_busy && !running;
     }
 
+    /// <summary>Avatar letters: the first two of the nick.</summary>
+    private static string Initials(string? nick) =>
+        string.IsNullOrEmpty(nick) ? "?" : nick[..Math.Min(2, nick.Length)].ToUpperInvariant();
+
     private static void ShowError(TextBlock b, string? text)
     {
         b.Text = text;
@@ -75,68 +79,6 @@ public partial class MainWindow : Window
     {
         try { act(); ShowError(b, null); }
         catch (Exception ex) { ShowError(b, LauncherException.From(ex).Message); }
-    }
-
-    /// <summary>
-    /// Runs one guarded task at a time: a call made while busy is dropped without running. The
-    /// state is always reset and the UI refreshed, even on failure.
-    /// </summary>
-    private async Task Busy(TextBlock b, Func<Task> work)
-    {
-        if (_busy) return;
-        ShowError(b, null);
-        _busy = true;
-        try { await work(); }
-        catch (Exception ex) { ShowError(b, LauncherException.From(ex).Message); }
-        finally { _busy = false; RefreshAll(); }
-    }
-
-    private async Task RefreshStatus(bool fresh)
-    {
-        try
-        {
-            var st = await _svc.StatusAsync(_svc.GameDir, fresh);
-            OnlineLabel.Text = $"В игре: {st.Status.OnlineCount}";
-            ServerLabel.Text = "HORIZON-CITY";
-            StatusDot.Classes.Set("online", st.Status.Online);
-            StatusDot.Classes.Set("offline", !st.Status.Online);
-            StatusLamp.Classes.Set("lamp-ok", st.Status.Online);
-            StatusLamp.Classes.Set("lamp-bad", !st.Status.Online);
-            ((Ellipse)PlayersLamp.Children[0]).Classes.Set("lamp-ok", st.Status.Online);
-            HomeLampCaption.Text = st.Status.Message;
-        }
-        catch (Exception) { }
-    }
-
-    private async Task RefreshPlan(bool verify, bool fresh, bool quiet)
-    {
-        var gameDir = _svc.GameDir;
-        var installed = gameDir != null;
-        QuickPlayBox.IsVisible = installed;
-        if (!installed)
-        {
-            _pending = null;
-            RefreshAll();
-            return;
-        }
-
-        try
-        {
-            var plan = await _svc.PlanAsync(gameDir!, verify, fresh);
-            _pending = plan;
-            var totals = $"Нужно обновить: {Fmt.Bytes(plan.DownloadBytes)}, освободится: {Fmt.Bytes(plan.DeleteBytes)}";
-            if (plan.IsEmpty)
-                UpdateStatus.Text = verify ? "Все файлы в порядке" : string.Empty;
-            else
-            {
-                UpdateTitle.Text = $"Доступно обновление: {plan.Files.Count} файлов";
-                UpdateTotals.Text = totals;
-                UpdateBanner.IsVisible = !quiet;
-                UpdateStatus.Text = quiet ? totals : string.Empty;
-            }
-        }
-        catch (Exception) when (quiet) { }
-        RefreshAll();
     }
 
     /// <summary>
@@ -177,57 +119,6 @@ public partial class MainWindow : Window
     }
 
     // ── Синхронизация ────────────────────────────────────────────────────
-    private async Task DoSync(string? installDir, bool verify, bool launchAfter)
-    {
-        // This shares the _busy flag with Busy, so a sync cannot overlap a login or another sync.
-        if (_busy) return;
-        _busy = true;
-        ProgressBar.IsIndeterminate = true;
-        ProgressText.Text = "Подготовка…";
-        ProgressDetail.Text = "";
-        HomeError.Classes.Set("error", true);
-        ShowError(HomeError, null);
-        RefreshAll();
-        try
-        {
-            var gameDir = await _svc.SyncAsync(installDir, verify, launchAfter,
-                p => ShowProgress(p),
-                OnLog,
-                ShowPrepare);
-            // After a successful sync an empty plan is assumed until the background RefreshPlan
-            // below replaces it.
-            _pending = new Plan();
-            ProgressText.Text = launchAfter ? "Игра запущена" : "Готово";
-            ProgressDetail.Text = "";
-            ProgressBar.IsIndeterminate = false;
-            ProgressBar.Value = 1000;
-            HomeShade.IsVisible = false;
-            if (launchAfter && _svc.Current.CloseOnLaunch)
-                await Task.Delay(1500);
-        }
-        catch (Cancelled)
-        {
-            ProgressText.Text = "";
-            ProgressDetail.Text = "";
-            ProgressBar.IsIndeterminate = false;
-            ProgressBar.Value = 0;
-            HomeShade.IsVisible = false;
-        }
-        catch (Exception ex)
-        {
-            ShowError(HomeError, LauncherException.From(ex).Message);
-            HomeShade.IsVisible = false;
-        }
-        finally
-        {
-            _busy = false;
-            // The plan refresh runs without being awaited, in quiet mode, so it can fail without
-            // surfacing an error.
-            _ = RefreshPlan(false, true, true);
-            RefreshAll();
-        }
-    }
-
     private void ShowProgress(Progress p, string phase = "Файлы")
     {
         ProgressBar.IsIndeterminate = false;
