@@ -40,9 +40,10 @@ public partial class MainWindow : Window
                 OnLog(new LogLine(true, "Пропущено в манифесте: " + string.Join("; ", _pending.Skipped)));
         });
         // Busy turns any exception into text in HomeError, so the result is read from _pending
-        // after it returns. Only a non-quiet check that found nothing to do shows its message in
-        // the non-error style; every other path restores the error style.
-        if (!quiet && _pending is { IsEmpty: true })
+        // after it returns; a failed check leaves an earlier plan there, so a shown error wins.
+        // Only a non-quiet check that found nothing to do shows its message in the non-error
+        // style; every other path restores the error style.
+        if (!quiet && _pending is { IsEmpty: true } && !HomeError.IsVisible)
         {
             HomeError.Classes.Set("error", false);
             ShowError(HomeError, "Все файлы на месте");

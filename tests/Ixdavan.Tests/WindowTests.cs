@@ -9,10 +9,11 @@ namespace Ixdavan.Tests;
 /// <summary>The real App and MainWindow, headless, against the stand-in server.</summary>
 public class WindowTests
 {
-    static MainWindow Open()
+    static MainWindow Open(Settings? settings = null)
     {
         // A fresh settings folder for each window: MainWindow uses the default settings path.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory().FullName);
+        settings?.Save(Settings.DefaultPath());
         var w = new MainWindow();
         w.Show();
         return w;
@@ -57,6 +58,26 @@ public class WindowTests
         Click(w, "LoginButton");
         await Until(() => C<TextBlock>(w, "ProfileNick").Text == nick);
         Assert.Equal(nick, C<TextBlock>(w, "LoggedNick").Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CheckForUpdatesShowsTheBuildStateOrTheFailure()
+    {
+        using var t = new Stand();
+        await t.Installed(Engine.Java);
+        var w = Open(new Settings { EngineName = "Java", GameDir = t.GameDir });
+        await Until(() => C<Control>(w, "PageAccount").IsVisible);
+        var msg = C<TextBlock>(w, "HomeError");
+        Click(w, "CheckUpdates");
+        await Until(() => msg.Text == "Все файлы на месте");
+        Assert.False(msg.Classes.Contains("error"));
+
+        // A failed check must not be reported as the earlier empty plan.
+        Directory.Delete(t.GameDir, true);
+        Click(w, "CheckUpdates");
+        await Until(() => msg.Text == "Сборка ещё не установлена");
+        Assert.True(msg.Classes.Contains("error"));
         w.Close();
     }
 
