@@ -15,14 +15,14 @@ namespace BrameTro;
 
 public partial class MainWindow : Window
 {
-    private void ShowPage(Button b, Control d)
+    private void ShowPage(Button nav, Control page)
     {
         foreach (var p in new Control[] { PageHome, PageAccount, PageNews, PageSettings, PageLogs })
-            p.IsVisible = p == d;
+            p.IsVisible = p == page;
         foreach (var n in new[] { NavHome, NavAccount, NavNews, NavSettings, NavLogs })
-            n.Classes.Set("active", n == b);
-        if (d == PageLogs) FlushLog();
-        if (d == PageNews && !_newsLoaded) _ = LoadPortal();
+            n.Classes.Set("active", n == nav);
+        if (page == PageLogs) FlushLog();
+        if (page == PageNews && !_newsLoaded) _ = LoadPortal();
     }
 
     // ── Состояние ────────────────────────────────────────────────────────
