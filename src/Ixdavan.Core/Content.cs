@@ -107,23 +107,23 @@ public static partial class Content
         foreach (RemoteFile f in m.Files)
         {
             if (f.Os is { Length: > 0 } os && !os.Equals(platform, StringComparison.OrdinalIgnoreCase)) continue;
-            string t;
-            try { t = PathUtil.Normalize(f.TargetRelativePath); }
+            string rel;
+            try { rel = PathUtil.Normalize(f.TargetRelativePath); }
             catch (LauncherException) { plan.Skipped.Add(f.TargetRelativePath + ": некорректный путь"); continue; }
-            if (!ValidSha(f.Sha256 ?? "") || f.Size < 0) { plan.Skipped.Add(t + ": нет SHA-256"); continue; }
+            if (!ValidSha(f.Sha256 ?? "") || f.Size < 0) { plan.Skipped.Add(rel + ": нет SHA-256"); continue; }
             string url;
             try { url = UrlPath(f); }
-            catch (LauncherException) { plan.Skipped.Add(t + ": некорректный источник"); continue; }
-            if (!ForEngine(f, t, engine)) continue;
+            catch (LauncherException) { plan.Skipped.Add(rel + ": некорректный источник"); continue; }
+            if (!ForEngine(f, rel, engine)) continue;
             // Recorded before the local-only and protected checks so such files are still known to
             // the mod cleanup below.
-            onDisk.Add(t);
-            if (IsLocalOnly(t)) continue;
-            string dst = PathUtil.Join(root, t);
+            onDisk.Add(rel);
+            if (IsLocalOnly(rel)) continue;
+            string dst = PathUtil.Join(root, rel);
             // An existing protected file counts as up to date whatever its contents, so local
             // settings and saves are never overwritten.
-            if (IsProtected(t) && File.Exists(dst)) { plan.UpToDate++; continue; }
-            if (Matches(t, dst, f.Size, f.Sha256, cache, forceHash))
+            if (IsProtected(rel) && File.Exists(dst)) { plan.UpToDate++; continue; }
+            if (Matches(rel, dst, f.Size, f.Sha256, cache, forceHash))
             {
                 plan.UpToDate++;
                 if (f.Exec) try { MakeExecutable(dst); } catch (IOException) { } catch (UnauthorizedAccessException) { }
@@ -131,7 +131,7 @@ public static partial class Content
             else
             {
                 plan.DownloadBytes += f.Size;
-                plan.Files.Add(new(t, f.Size, url, f.Sha256.ToLowerInvariant(), f.Exec, null));
+                plan.Files.Add(new(rel, f.Size, url, f.Sha256.ToLowerInvariant(), f.Exec, null));
             }
         }
         string mods = Path.Combine(root, "mods");

@@ -117,11 +117,11 @@ public sealed class LauncherService : IDisposable
         }
     }
 
-    void Store(Session a) => Update(st =>
+    void Store(Session session) => Update(st =>
     {
-        st.AccessToken = a.AccessToken;
-        st.Nickname = a.Nickname;
-        st.Uuid = a.Uuid;
+        st.AccessToken = session.AccessToken;
+        st.Nickname = session.Nickname;
+        st.Uuid = session.Uuid;
     });
 
     public async Task LoginAsync(string nick, string password)
@@ -286,9 +286,9 @@ public sealed class LauncherService : IDisposable
     async Task LaunchHorizonAsync(string root, Settings s, string nick, string token, string? server,
         bool detached, Action<long, long>? onJava, Action<Progress>? onFiles, Action<PrepareEvent>? onPrepare)
     {
-        var clj = Horizon.ClientPath(root);
+        var client = Horizon.ClientPath(root);
         var pin = Horizon.PreparePath(root);
-        if (!File.Exists(clj) || !File.Exists(pin))
+        if (!File.Exists(client) || !File.Exists(pin))
             throw new LauncherException("Клиент Horizon не установлен — нажмите «Проверить файлы» или выберите в настройках движок Java (NeoForge)");
         // A missing Uuid is passed as an empty string.
         var session = Horizon.SessionJson(nick, s.Uuid ?? "", token, YggdrasilRoot);
@@ -323,11 +323,11 @@ public sealed class LauncherService : IDisposable
         finally { Interlocked.Exchange(ref _sync, null); cts.Dispose(); }
         // A failure to set the executable bit is ignored. Runner.Start then reports the problem if
         // the file cannot be run.
-        try { Content.MakeExecutable(clj); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        try { Content.MakeExecutable(client); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         // Start time is set two seconds early, so a crash report written right after start still
         // counts as newer than startedUtc when matched in ReportExitAsync.
         _run = (Engine.Horizon, DateTime.UtcNow.AddSeconds(-2), root);
-        Runner.Start(root, clj, Horizon.BuildArgs(prepareOut, root, s, server), detached, session, Horizon.ClientEnv);
+        Runner.Start(root, client, Horizon.BuildArgs(prepareOut, root, s, server), detached, session, Horizon.ClientEnv);
     }
 
     // --- crash reports ---
@@ -385,9 +385,9 @@ public sealed class LauncherService : IDisposable
                 // A pending report with the same file name already decides the outcome. Only if
                 // the sender did not handle it and it is not marked sent is it attached to the
                 // exit report by name.
-                var proxyCrash = (await sender.SendPendingAsync(dir, DateTime.UtcNow, true))
+                var sentNow = (await sender.SendPendingAsync(dir, DateTime.UtcNow, true))
                     .FirstOrDefault(r => r.File == name);
-                if (proxyCrash.File != null) return proxyCrash.Outcome.Result == CrashResult.Sent;
+                if (sentNow.File != null) return sentNow.Outcome.Result == CrashResult.Sent;
                 if (CrashReports.IsSent(CrashReports.Dir(dir), name)) return true;
                 forced = name;
             }

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -32,17 +33,17 @@ public static class MojangFiles
     /// Unknown architecture names never match, so a rule tied to one is treated as not applying to
     /// this machine.
     /// </summary>
-    private static bool ArchMatches(string arch, System.Runtime.InteropServices.Architecture arch0) =>
+    private static bool ArchMatches(string arch, Architecture machine) =>
         arch.ToLowerInvariant() switch
         {
-            "x86" => arch0 == System.Runtime.InteropServices.Architecture.X86,
-            "x86_64" or "amd64" or "x64" => arch0 == System.Runtime.InteropServices.Architecture.X64,
-            "arm64" or "aarch64" => arch0 == System.Runtime.InteropServices.Architecture.Arm64,
+            "x86" => machine == Architecture.X86,
+            "x86_64" or "amd64" or "x64" => machine == Architecture.X64,
+            "arm64" or "aarch64" => machine == Architecture.Arm64,
             _ => false,
         };
 
     /// <summary>Применяет правила Mojang: allow/disallow и фильтры систем применяются последовательно.</summary>
-    internal static bool Allowed(JsonElement node, string osName, System.Runtime.InteropServices.Architecture arch0)
+    internal static bool Allowed(JsonElement node, string osName, Architecture machine)
     {
         // No rules array means the entry applies everywhere.
         if (!node.TryGetProperty("rules", out var rules) || rules.ValueKind != JsonValueKind.Array) return true;
@@ -58,7 +59,7 @@ public static class MojangFiles
                 // leaves the previous verdict unchanged; the last matching rule wins, and if none
                 // matches the result is false.
                 if (os.TryGetProperty("name", out var n) && n.GetString() != osName) continue;
-                if (os.TryGetProperty("arch", out var a) && !ArchMatches(a.GetString() ?? "", arch0)) continue;
+                if (os.TryGetProperty("arch", out var a) && !ArchMatches(a.GetString() ?? "", machine)) continue;
             }
             allowed = rule.TryGetProperty("action", out var act) && act.GetString() == "allow";
         }
@@ -83,7 +84,7 @@ public static class MojangFiles
 
     /// <summary>Берёт из описания версии клиент, сервер, библиотеки текущей системы и ресурсы.</summary>
     internal static (List<MojangFile> Files, MojangFile AssetIndex) ParseVersion(
-        byte[] json, string version, string osName, System.Runtime.InteropServices.Architecture arch0)
+        byte[] json, string version, string osName, Architecture machine)
     {
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
@@ -98,7 +99,7 @@ public static class MojangFiles
 
         if (root.TryGetProperty("libraries", out var libs) && libs.ValueKind == JsonValueKind.Array)
             foreach (var lib in libs.EnumerateArray())
-                if (Allowed(lib, osName, arch0) &&
+                if (Allowed(lib, osName, machine) &&
                     lib.TryGetProperty("downloads", out var dls) && dls.TryGetProperty("artifact", out var art) &&
                     art.TryGetProperty("path", out var p))
                 {
@@ -239,7 +240,7 @@ public static class MojangFiles
         MojangFile assetIndexFile;
         // Rules are evaluated as for Windows on the machine's real architecture, whatever system
         // this runs on.
-        try { (files, assetIndexFile) = ParseVersion(verBytes, version, "windows", System.Runtime.InteropServices.RuntimeInformation.OSArchitecture); }
+        try { (files, assetIndexFile) = ParseVersion(verBytes, version, "windows", RuntimeInformation.OSArchitecture); }
         catch (JsonException e) { throw new LauncherException("Описание версии Minecraft повреждено: " + e.Message); }
 
         var indexBytes = await FetchVerifiedAsync(http, gameDir, assetIndexFile, ct);

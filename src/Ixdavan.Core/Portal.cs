@@ -20,12 +20,10 @@ public static class Portal
     public static async Task<List<NewsItem>> NewsAsync(HttpClient http, Uri api, CancellationToken ct = default)
     {
         // A null response body becomes an empty list; entries with blank titles are dropped.
-        var v = await http.GetFromJsonAsync(new Uri(api, "api/launcher/news"), JsonCtx.Default.ListNewsItem, ct) ?? [];
-        v.RemoveAll(n => string.IsNullOrWhiteSpace(n.Title));
-        List<NewsItem> list = [];
+        var news = await http.GetFromJsonAsync(new Uri(api, "api/launcher/news"), JsonCtx.Default.ListNewsItem, ct) ?? [];
+        news.RemoveAll(n => string.IsNullOrWhiteSpace(n.Title));
         // Pinned items come first, then newest first; items without a date sort after dated ones.
-        foreach (var item in v.OrderByDescending(n => n.IsPinned).ThenByDescending(n => n.PublishedAtUtc)) list.Add(item);
-        return list;
+        return [.. news.OrderByDescending(n => n.IsPinned).ThenByDescending(n => n.PublishedAtUtc)];
     }
 
     public static Task<BuildInfo> BuildInfoAsync(HttpClient http, Uri api, CancellationToken ct = default) =>
@@ -40,11 +38,11 @@ public static class Portal
         var (x, y) = (Ver(a), Ver(b));
         for (var i = 0; i < 3; i++)
         {
-            var X = i < x.Length ? x[i] : 0;
-            var Y = i < y.Length ? y[i] : 0;
-            if (X != Y)
+            var xi = i < x.Length ? x[i] : 0;
+            var yi = i < y.Length ? y[i] : 0;
+            if (xi != yi)
             {
-                return X > Y;
+                return xi > yi;
             }
         }
         return false;
