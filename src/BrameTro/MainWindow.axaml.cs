@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _svc = new LauncherService();
-        VersionLine.Text = $"Лаунчер {Settings.Version} · {"Windows"} {RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant().Replace("x64", "x86_64")}";
+        VersionLine.Text = $"Лаунчер {Settings.Version} · Windows {RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant().Replace("x64", "x86_64")}";
 
         var pages = new[] { (NavHome, (Control)PageHome), (NavAccount, (Control)PageAccount), (NavNews, (Control)PageNews),
                             (NavSettings, (Control)PageSettings), (NavLogs, (Control)PageLogs) };

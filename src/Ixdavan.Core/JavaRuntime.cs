@@ -32,15 +32,15 @@ public static class JavaRuntime
 
 	public static async Task<string> EnsureAsync(HttpClient http, string runtimeRoot, Action<long, long> onProgress, CancellationToken ct = default)
 	{
-		string dir = Path.Combine(runtimeRoot, $"java-{25}");
+		string dir = Path.Combine(runtimeRoot, "java-25");
 		// Reuses an installed runtime, so the network is touched only when java.exe is absent.
 		if (Find(dir) is { } ready) return ready;
 
 		var (os, arch) = OsArch();
-		string url = $"https://api.adoptium.net/v3/assets/latest/{25}/hotspot"
+		string url = "https://api.adoptium.net/v3/assets/latest/25/hotspot"
 		           + $"?architecture={arch}&image_type=jre&os={os}&vendor=eclipse";
 		AdoptiumAsset? asset = (await http.GetFromJsonAsync(url, JsonCtx.Default.AdoptiumAssetArray, ct))?.FirstOrDefault();
-		if (asset is null) throw new LauncherException($"Не найдена Java {25} для этой системы");
+		if (asset is null) throw new LauncherException("Не найдена Java 25 для этой системы");
 		AdoptiumPackage pkg = asset.Binary.Package;
 		// Rejects a non-HTTPS link, a checksum that is not 64 hex chars (SHA-256), or a size over
 		// 512 MiB.
