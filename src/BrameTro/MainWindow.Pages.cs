@@ -177,7 +177,7 @@ public partial class MainWindow : Window
                 if (build.GeneratedAtUtc is { } g) TileDate.Text = g.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
                 // The notice appears only when the published launcher version is newer than the
                 // running one.
-                if (build.LauncherRelease is { } rel && Ixdavan.Core.Portal.IsNewer(rel.Version, Settings.Version))
+                if (build.LauncherRelease is { } rel && Portal.IsNewer(rel.Version, Settings.Version))
                 {
                     ReleaseNotice.IsVisible = true;
                     ReleaseTitle.Text = "Новая версия лаунчера: " + rel.Version;
